@@ -134,6 +134,7 @@ namespace MythSuit
             Bind(__result, body.controller.playerClientId, body.CharacterId,
                 MythOutfitNetwork.Mask(body.controller.playerClientId, body.CharacterId, 0));
             if (__result == null) return;
+            MythLightingControl.AttachCorpse(body.controller, __result);
             MythOutfitState state = __result.GetComponent<MythOutfitState>();
             if (state != null)
             {

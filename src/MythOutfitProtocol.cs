@@ -238,9 +238,9 @@ namespace MythSuit
         private void LateUpdate()
         {
             // Copies follow their source state; the network mask for the bound player then
-            // overrides it during play.
+            // overrides it during play, except on a corpse, which keeps the mask it was bound with.
             byte desired = SourceState != null ? SourceState.AlternateMask : alternateMask;
-            if (Application.isPlaying && HasPlayerBinding)
+            if (Application.isPlaying && HasPlayerBinding && !Corpse)
                 desired = MythOutfitNetwork.Mask(PlayerClientId, CharacterId, desired);
             Apply(desired);
         }

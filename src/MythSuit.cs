@@ -180,7 +180,7 @@ public sealed class MaskedModelFaceDriver : MonoBehaviour
     private readonly List<Face> faces = new();
     private readonly float[] voiceSamples = new float[128];
 
-    private static int Shape(Mesh mesh, string name)
+    internal static int Shape(Mesh mesh, string name)
     {
         for (var i = 0; i < mesh.blendShapeCount; i++)
         {
