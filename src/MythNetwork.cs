@@ -121,16 +121,19 @@ namespace MythSuit
 
         public static void Publish(PlayerControllerB player, string character, MythExpression expression)
         {
-            channel.Tick();
             channel.Publish(player, character, (byte)expression, NetworkDelivery.Reliable);
         }
 
         public static bool TryGet(PlayerControllerB player, string character, out MythExpression expression)
         {
-            channel.Tick();
             bool found = channel.TryGet(player.playerClientId, character, out byte value);
             expression = (MythExpression)value;
             return found;
+        }
+
+        public static void Tick()
+        {
+            channel.Tick();
         }
     }
 }

@@ -40,6 +40,7 @@ namespace MythSuit
 
         private void Update()
         {
+            MythExpressionNetwork.Tick();
             MythOutfitControl.Tick();
         }
 

@@ -1,5 +1,5 @@
 // Stand-in for BepInEx, the plug-in loader, which cannot be had here: the plug-in base class with its
-// config file (BepInEx/config/<GUID>.cfg under the working folder) and logger.
+// config file (BepInEx/config/<GUID>.cfg beside the running program, as in a game folder) and logger.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -24,7 +24,7 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             var guid = GetType().GetCustomAttribute<BepInPlugin>().GUID;
-            Config = new ConfigFile(Path.Combine("BepInEx", "config", guid + ".cfg"));
+            Config = new ConfigFile(Path.Combine(AppContext.BaseDirectory, "BepInEx", "config", guid + ".cfg"));
             Logger = Logging.Logger.CreateLogSource(guid);
         }
         public ConfigFile Config { get; }
