@@ -17,7 +17,7 @@ namespace MythSuit
             FieldInfo field = AccessTools.Field(target.GetType(), name);
             if (field != null) return field.GetValue(target);
             PropertyInfo property = AccessTools.Property(target.GetType(), name);
-            return property != null && property.GetIndexParameters().Length == 0 ? property.GetValue(target, null) : null;
+            return property != null ? property.GetValue(target, null) : null;
         }
 
         public static bool TryRead<T>(object target, string name, out T value)
@@ -45,7 +45,7 @@ namespace MythSuit
         /// <summary>The live enemies, looked up again at most once a second.</summary>
         public static EnemyAI[] Enemies(float now)
         {
-            if (now >= next || now < next - 1f)
+            if (now >= next)
             {
                 next = now + 1f;
                 enemies = UnityEngine.Object.FindObjectsOfType<EnemyAI>();

@@ -44,14 +44,6 @@ namespace Unity.Netcode
             CustomMessagingManager = new CustomMessagingManager(this);
             return true;
         }
-
-        /// <summary>Stand-in only: this process is client N of a server elsewhere.</summary>
-        public bool StartClient(ulong clientId)
-        {
-            LocalClientId = clientId;
-            CustomMessagingManager = new CustomMessagingManager(this);
-            return true;
-        }
     }
 
     public sealed class CustomMessagingManager

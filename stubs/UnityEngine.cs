@@ -255,12 +255,11 @@ namespace UnityEngine
     public class Material : Object
     {
         private readonly Dictionary<int, object> properties = new Dictionary<int, object>();
-        /// <summary>Stand-in only: a material whose shader has the properties set on it.</summary>
+        /// <summary>Stand-in only: a material whose shader has the properties set on it (SetColor, SetFloat).</summary>
         public Material(string name) { this.name = name; }
         public bool HasProperty(int nameID) => properties.ContainsKey(nameID);
         public void SetColor(int nameID, Color value) => properties[nameID] = value;
         public void SetFloat(int nameID, float value) => properties[nameID] = value;
-        public void SetTexture(int nameID, Texture value) => properties[nameID] = value;
         public Color GetColor(int nameID) => properties.TryGetValue(nameID, out var value) ? (Color)value : default;
         public Texture GetTexture(int nameID) => properties.TryGetValue(nameID, out var value) ? value as Texture : null;
     }
@@ -317,7 +316,7 @@ namespace UnityEngine
     public struct AnimatorStateInfo
     {
         private readonly string state;
-        public AnimatorStateInfo(string state) { this.state = state; }
+        internal AnimatorStateInfo(string state) { this.state = state; }
         public bool IsName(string name) => state == name;
     }
 

@@ -67,7 +67,6 @@ namespace UnityEngine
     public struct Bounds
     {
         public Vector3 center, size;
-        public Bounds(Vector3 center, Vector3 size) { this.center = center; this.size = size; }
         public bool Contains(Vector3 point) => Math.Abs(point.x - center.x) <= size.x / 2f &&
             Math.Abs(point.y - center.y) <= size.y / 2f && Math.Abs(point.z - center.z) <= size.z / 2f;
     }

@@ -26,7 +26,17 @@ public sealed class FaceTests : Host
         player.ItemSlots[0].scrapValue = 40;
         Frames(1);
         Assert.Equal(MythExpression.Happy, face.Current);
+        player.performingEmote = true;
+        player.playerBodyAnimator = player.gameObject.AddComponent<Animator>();
+        player.playerBodyAnimator.Play("Emotes.Emote1", 1);
+        Frames(200);
+        Assert.Equal(MythExpression.Happy, face.Current);
+        StartOfRound.Instance.fearLevel = .5f;
+        Frames(10);
+        Assert.Equal(MythExpression.Scared, face.Current);
 
+        player.performingEmote = false;
+        StartOfRound.Instance.fearLevel = 0f;
         new GameObject("Enemy").AddComponent<EnemyAI>().transform.position = player.transform.position + new Vector3(0f, 0f, 5f);
         Frames(70);
         Assert.Equal(MythExpression.Scared, face.Current);
