@@ -106,8 +106,8 @@ namespace MythSuit
         private readonly List<Transform> eyes = new List<Transform>();
         private readonly List<Quaternion> rest = new List<Quaternion>();
         public Transform Head { get; private set; }
-        public Vector3 Forward { get { return (Head != null ? Head : transform).forward; } }
-        public Vector3 Up { get { return (Head != null ? Head : transform).up; } }
+        public Vector3 Forward { get { return Head.forward; } }
+        public Vector3 Up { get { return Head.up; } }
 
         public static NaturalEyeSockets Ensure(GameObject root)
         {
