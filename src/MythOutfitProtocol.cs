@@ -206,9 +206,9 @@ namespace MythSuit
                 if (draw.Renderer == null) continue;
                 bool selected = (alternateMask & (1 << draw.Bit)) != 0;
                 draw.Renderer.GetPropertyBlock(block, draw.Slot);
-                // Visibility is 1 when the bit state equals Inverted, so an inverted option shows
+                // Visibility is 1 when the bit state differs from Inverted, so an inverted option shows
                 // while its bit is clear and hides when set.
-                block.SetFloat(Visibility, selected == draw.Inverted ? 1f : 0f);
+                block.SetFloat(Visibility, selected != draw.Inverted ? 1f : 0f);
                 draw.Renderer.SetPropertyBlock(block, draw.Slot);
             }
             foreach (TextureDraw swap in textures)

@@ -78,8 +78,8 @@ public sealed class OutfitTests : Host
         Press(Key.F6);
         Assert.Equal(1, Mask(body.replacementModel));
         Assert.Equal(1, Mask(body.replacementModelShadow));
-        Assert.Equal(0f, Block(body.replacementModelShadow, 1).GetFloat(MythPrefab.Visibility));
-        Assert.Equal(1f, Block(body.replacementModelShadow, 2).GetFloat(MythPrefab.Visibility));
+        Assert.Equal(1f, Block(body.replacementModelShadow, 1).GetFloat(MythPrefab.Visibility));
+        Assert.Equal(0f, Block(body.replacementModelShadow, 2).GetFloat(MythPrefab.Visibility));
         Assert.Contains(Network.CustomMessagingManager.Sent, m => m.Name == MythOutfitNetwork.Message && m.Client == 1 &&
             m.Delivery == NetworkDelivery.Reliable && m.Data[9] == 1);
 
