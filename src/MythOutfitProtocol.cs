@@ -34,34 +34,34 @@ namespace MythSuit
             return Array.IndexOf(Characters, id);
         }
 
-        public static bool Valid(byte c, byte mask)
+        public static bool Valid(byte character, byte mask)
         {
             // A mask is valid only when it sets no bits above the character's control count, e.g.
             // with three controls 0b0101 passes and 0b1000 fails.
-            return c < Characters.Length && Normalize(c, mask) == mask;
+            return character < Characters.Length && Normalize(character, mask) == mask;
         }
 
-        public static byte Normalize(int c, byte mask)
+        public static byte Normalize(int character, byte mask)
         {
-            if (c < 0 || c >= Controls.Length) return 0;
+            if (character < 0 || character >= Controls.Length) return 0;
             // Keeps the low bits only: for two controls the filter is (1 << 2) - 1 = 3, so mask 7
             // becomes 3. Unknown characters give 0.
-            return (byte)(mask & ((1 << Controls[c].Length) - 1));
+            return (byte)(mask & ((1 << Controls[character].Length) - 1));
         }
 
-        public static bool Authorized(ulong sender, ulong owner, byte c, byte mask)
+        public static bool Authorized(ulong sender, ulong owner, byte character, byte mask)
         {
             // A change is accepted only from the client that owns the player, and only with a
             // normalized mask.
-            return sender == owner && Valid(c, mask);
+            return sender == owner && Valid(character, mask);
         }
 
-        public static byte Next(int c, int control, byte state)
+        public static byte Next(int character, int control, byte mask)
         {
-            if (c < 0 || c >= Controls.Length || control < 0 || control >= Controls[c].Length) return Normalize(c, state);
+            if (character < 0 || character >= Controls.Length || control < 0 || control >= Controls[character].Length) return Normalize(character, mask);
             // Flips one control's bit, e.g. control 1 on mask 0b01 gives 0b11; an out-of-range
             // control leaves the normalized mask unchanged.
-            return (byte)(Normalize(c, state) ^ (1 << control));
+            return (byte)(Normalize(character, mask) ^ (1 << control));
         }
     }
 
