@@ -167,7 +167,7 @@ public sealed class MaskedModelFaceDriver : MonoBehaviour
 
     private MaskedPlayerEnemy enemy;
     private MaskedVanillaBadges.Binding vanillaBadges;
-    public GameNetcodeStuff.PlayerControllerB SourcePlayer;
+    public PlayerControllerB SourcePlayer;
     public GameObject SourceModel;
     private NaturalEyeSockets sockets;
     private Vector2 gaze;
