@@ -101,8 +101,7 @@ public static class MaskedAppearanceCompatibility
             }
             foreach (var camera in clone.GetComponentsInChildren<Camera>(true)) camera.enabled = false;
             NaturalEyeSockets.Ensure(clone).Aim(Vector2.zero);
-            var injected = clone.AddComponent<MaskedModelFaceDriver>();
-            injected.Initialize(enemy, __0, body.replacementModel);
+            clone.AddComponent<MaskedModelFaceDriver>().Initialize(enemy, __0, body.replacementModel);
             var avatar = new MaskedAvatarUpdater();
             avatar.AssignModelReplacement(enemy.gameObject, clone);
             // The avatar, model and active flag are written only after the clone is fully built.
